@@ -32,7 +32,9 @@ public class FlightTests
     {
         Player player = World.Start();
         Host.Effect.Setup(player);
-        World.Run(50, player, "Jump");
+        World.Run(1, player, "Jump");
+        Assert.Equal(9f * 0.12f, World.Velocity(player).y, 0.01f); // eased 12% of the way a frame
+        World.Run(49, player, "Jump");
         Assert.Equal(9f, World.Velocity(player).y, 0.1f);
         World.Run(100, player, "Forward", "Run");
         Assert.Equal(26f, World.Velocity(player).z, 0.1f);

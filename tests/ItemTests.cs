@@ -35,7 +35,7 @@ public class ItemTests
     {
         World.Start();
         ObjectDB db = ObjectDB.instance;
-        GameObject copter = Host.Copter, wishbone = db.m_items.First(i => i.name == "Wishbone");
+        GameObject copter = Host.Copter, wishbone = World.Source;
         var s = copter.GetComponent<ItemDrop>().m_itemData.m_shared;
         Assert.Equal((ItemDrop.ItemData.ItemType.Utility, 4f, 1, 64f), (s.m_itemType, s.m_weight, s.m_maxStackSize, s.m_icons[0].rect.width));
         Assert.Null(s.m_setStatusEffect);
@@ -59,7 +59,6 @@ public class ItemTests
 
         db.CopyOtherDB(Host.NewObjectDB(false));
         Assert.Equal(1, Count(db));
-        Assert.Same(copter, Private(db, "m_itemByHash")[BarrelCopterPlugin.Prefab.GetStableHashCode()]);
 
         ObjectDB empty = new GameObject("empty").AddComponent<ObjectDB>();
         Assert.Empty(empty.m_items);

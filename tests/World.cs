@@ -23,11 +23,15 @@ static class World
         return Host.LoadPlugin();
     }
 
+    // The Wishbone of the first game: the copter is cloned from it once for the run.
+    public static GameObject Source;
+
     // A new game with the copter taken off, and a local player standing on the ground.
     public static Player Start(string language = "English")
     {
         _ = Plugin;
         Host.StartGame(language);
+        Source ??= ObjectDB.instance.m_items.Find(i => i.name == "Wishbone");
         Host.Effect.Stop();
         return Host.SpawnPlayer(true);
     }
