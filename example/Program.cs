@@ -30,7 +30,8 @@ GameObject wishbone = ObjectDB.instance.m_items.First(i => i.name == "Wishbone")
 Console.WriteLine($"Wishbone (the source): {wishbone.GetComponent<ItemDrop>().m_itemData.m_shared.m_name}, parts: {Parts(wishbone.transform)}");
 
 Player player = Host.SpawnPlayer(true);
-Console.WriteLine("Commands: equip | unequip | N [" + string.Join("|", Host.Keys) + "]... | quit");
+string usage = "equip | unequip | N [" + string.Join("|", Host.Keys) + "]... | quit";
+Console.WriteLine("Commands: " + usage);
 Console.WriteLine(State(player));
 string line;
 while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
@@ -40,7 +41,7 @@ while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
     else if (line.Trim() == "unequip") se.Stop();
     else if (words.Length > 0 && int.TryParse(words[0], out int frames) && frames > 0 && words.Skip(1).All(Host.Keys.Contains))
         for (int i = 0; i < frames; i++) Host.Frame(words.Skip(1).ToArray(), player);
-    else { Console.WriteLine("Takes: equip | unequip | N [" + string.Join("|", Host.Keys) + "]... | quit"); continue; }
+    else { Console.WriteLine("Takes: " + usage); continue; }
     Console.WriteLine(State(player));
 }
 
