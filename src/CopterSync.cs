@@ -71,9 +71,9 @@ namespace BarrelCopterMod
         private void Build()
         {
             visual = BarrelCopterPlugin.CreateVisual(player.transform, false);
-            // Riders gains this player once per Build; Teardown, also run from OnDestroy, removes
-            // it again.
-            BarrelCopterPlugin.Riders.Add(player);
+            // Riders gains this player once per built visual; Teardown, also run from OnDestroy,
+            // removes it again.
+            if (visual != null) BarrelCopterPlugin.Riders.Add(player);
             rotor = visual != null ? visual.transform.Find("Rotor") : null;
             lastPos = player.transform.position;
             spinSpeed = 0f;
