@@ -36,7 +36,7 @@ namespace BarrelCopterMod
 
         // runtime
         private static GameObject container;
-        private static GameObject instance;
+        private static GameObject itemPrefab;
         private static SE_BarrelCopter effect;
         private static Sprite icon;
         private static List<Mesh> bodyMeshes = new List<Mesh>();
@@ -158,7 +158,7 @@ namespace BarrelCopterMod
             effect.m_runStaminaDrainModifier = -1f;
             s.m_equipStatusEffect = effect;
 
-            instance = go;
+            itemPrefab = go;
         }
 
         /// <summary>
@@ -176,8 +176,8 @@ namespace BarrelCopterMod
             // only the list is updated.
             Dictionary<int, GameObject> itemByHash = byHash != null ? byHash.GetValue(db) as Dictionary<int, GameObject> : null;
 
-            if (instance == null) BuildPrefab(db);
-            if (instance == null) return;
+            if (itemPrefab == null) BuildPrefab(db);
+            if (itemPrefab == null) return;
 
             bool ru = RussianUi();
             // The text is added on every call, so it follows the language that is selected at that
@@ -189,10 +189,10 @@ namespace BarrelCopterMod
 
             if (FindItem(db, Prefab) == null)
             {
-                db.m_items.Add(instance);
+                db.m_items.Add(itemPrefab);
                 // The item is added to the hash lookup under the same stable hash that scene
                 // registration uses, so lookups by name find the clone.
-                if (itemByHash != null) itemByHash[Prefab.GetStableHashCode()] = instance;
+                if (itemByHash != null) itemByHash[Prefab.GetStableHashCode()] = itemPrefab;
             }
 
             if (effect != null && !db.m_StatusEffects.Contains(effect)) db.m_StatusEffects.Add(effect);
@@ -235,7 +235,7 @@ namespace BarrelCopterMod
 
             Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.name = "Recipe_BarrelCopter";
-            recipe.m_item = instance.GetComponent<ItemDrop>();
+            recipe.m_item = itemPrefab.GetComponent<ItemDrop>();
             recipe.m_amount = 1;
             recipe.m_enabled = true;
             // With no crafting station the recipe can be made anywhere.
@@ -247,7 +247,7 @@ namespace BarrelCopterMod
 
         internal static void RegisterInScene(ZNetScene scene)
         {
-            if (scene == null || instance == null) return;
+            if (scene == null || itemPrefab == null) return;
 
             FieldInfo named = AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs");
             Dictionary<int, GameObject> namedPrefabs = named != null ? named.GetValue(scene) as Dictionary<int, GameObject> : null;
@@ -259,8 +259,8 @@ namespace BarrelCopterMod
                 // absent, so repeated calls do not add the prefab twice.
                 if (!namedPrefabs.ContainsKey(hash))
                 {
-                    scene.m_prefabs.Add(instance);
-                    namedPrefabs[hash] = instance;
+                    scene.m_prefabs.Add(itemPrefab);
+                    namedPrefabs[hash] = itemPrefab;
                 }
             }
         }
@@ -419,19 +419,19 @@ namespace BarrelCopterMod
             }
 
             // frame: four struts up to the rotor hub, the hub and a cross on the lid
-            MeshBuilder rot = new MeshBuilder();
+            MeshBuilder frame = new MeshBuilder();
             // The struts end 0.12 below the rotor height, so the rotor sits on top of the hub.
             float ry = cfgRotorHeight.Value;
-            float often = 0.40f;
+            float strutRadius = 0.40f;
             for (int i = 0; i < 4; i++)
             {
                 float a = (i * 90f + 45f) * Mathf.Deg2Rad;
-                Vector3 tip = new Vector3(Mathf.Cos(a) * often, height - 0.02f, Mathf.Sin(a) * often);
-                rot.Beam(tip, new Vector3(0f, ry - 0.12f, 0f), 0.022f);
+                Vector3 tip = new Vector3(Mathf.Cos(a) * strutRadius, height - 0.02f, Mathf.Sin(a) * strutRadius);
+                frame.Beam(tip, new Vector3(0f, ry - 0.12f, 0f), 0.022f);
             }
-            rot.Box(new Vector3(0f, ry - 0.04f, 0f), new Vector3(0.05f, 0.09f, 0.05f), Quaternion.identity);
-            rot.Box(new Vector3(0f, height + 0.02f, 0f), new Vector3(0.43f, 0.015f, 0.015f), Quaternion.identity);
-            rot.Box(new Vector3(0f, height + 0.02f, 0f), new Vector3(0.015f, 0.015f, 0.43f), Quaternion.identity);
+            frame.Box(new Vector3(0f, ry - 0.04f, 0f), new Vector3(0.05f, 0.09f, 0.05f), Quaternion.identity);
+            frame.Box(new Vector3(0f, height + 0.02f, 0f), new Vector3(0.43f, 0.015f, 0.015f), Quaternion.identity);
+            frame.Box(new Vector3(0f, height + 0.02f, 0f), new Vector3(0.015f, 0.015f, 0.43f), Quaternion.identity);
 
             // Meshes and materials are added in pairs, so bodyMeshes[i] always goes with
             // bodyMats[i].
@@ -439,7 +439,7 @@ namespace BarrelCopterMod
             bodyMats.Add(NewMaterial(new Color(0.45f, 0.28f, 0.13f)));
             bodyMeshes.Add(ring.ToMesh("BarrelIron"));
             bodyMats.Add(NewMaterial(new Color(0.16f, 0.16f, 0.18f)));
-            bodyMeshes.Add(rot.ToMesh("CopterFrame"));
+            bodyMeshes.Add(frame.ToMesh("CopterFrame"));
             bodyMats.Add(NewMaterial(new Color(0.30f, 0.30f, 0.33f)));
 
             MeshBuilder blade = new MeshBuilder();

@@ -67,14 +67,14 @@ namespace BarrelCopterMod
             }
 
             // Optional stamina drain while mashing (lets the tool act as a stamina balancer)
-            float driftStam = BarrelCopterPlugin.cfgStamina.Value;
+            float staminaPerSecond = BarrelCopterPlugin.cfgStamina.Value;
             // Example: a cost of 5 per second with dt 0.02 takes 0.1 stamina per frame. Only
             // horizontal input or climbing costs stamina, not hovering or sinking.
             bool draining = force.sqrMagnitude > 0.01f || up;
-            if (driftStam > 0f && draining)
+            if (staminaPerSecond > 0f && draining)
             {
                 // Running out of stamina drops horizontal force and forces a descent.
-                if (player.HaveStamina(driftStam * dt)) player.UseStamina(driftStam * dt);
+                if (player.HaveStamina(staminaPerSecond * dt)) player.UseStamina(staminaPerSecond * dt);
                 else { up = false; force = Vector3.zero; down = true; }
             }
 
