@@ -356,10 +356,10 @@ namespace BarrelCopterMod
                     {
                         Vector3 normal = n[axis] * side;
                         Vector3 u = n[(axis + 1) % 3], w = n[(axis + 2) % 3];
-                        Vector3 a = center + rot * (Corner(normal, -u, -w, half));
-                        Vector3 b = center + rot * (Corner(normal, u, -w, half));
-                        Vector3 c = center + rot * (Corner(normal, u, w, half));
-                        Vector3 d = center + rot * (Corner(normal, -u, w, half));
+                        Vector3 a = center + rot * Corner(normal, -u, -w, half);
+                        Vector3 b = center + rot * Corner(normal, u, -w, half);
+                        Vector3 c = center + rot * Corner(normal, u, w, half);
+                        Vector3 d = center + rot * Corner(normal, -u, w, half);
                         Quad(a, b, c, d, rot * normal);
                     }
                 }
